@@ -201,7 +201,9 @@ namespace EvreMex.Plugin.Thumbnail
 
 		protected override void OnOwnerChanged(EventArgs e) {
 			base.OnOwnerChanged(e);
-			this.Height = Owner.Height;
+			// Owner is null once the item leaves its strip, as when the form is disposed.
+			if (Owner != null)
+				this.Height = Owner.Height;
 		}
 
 		protected override void OnSubscribeControlEvents(Control control) {
