@@ -311,6 +311,7 @@ namespace EvreMex.Plugin.Thumbnail
                     threaddata[id].Abort();
 
             // 新しくサムネイル情報を登録する
+            selectedindex.Clear();
             imagecache = new ThumbnailData[indexes.Length];
             datacache = new Dictionary<int, ThumbnailData>();
             for (int i = 0; i < indexes.Length; i++)
@@ -362,10 +363,10 @@ namespace EvreMex.Plugin.Thumbnail
         {
             int tw, th;
             GetThumbSize(out tw, out th);
-            // Columns are counted here without subtracting the scrollbar width, unlike
-            // UpdateThumbnail and DrawThumbnail.
-            int width = ClientSize.Width - padding * 2;
-            int wcount = width / tw;
+            // Columns are counted as UpdateThumbnail and DrawThumbnail lay them out.
+            int wcount = (ClientSize.Width - vsb.Width - 2) / tw;
+            if (wcount == 0)
+                wcount = 1;
             int y = vsb.Value + pt.Y - padding;
             if (y < 0)
                 return -1;
@@ -401,6 +402,8 @@ namespace EvreMex.Plugin.Thumbnail
                     if ((ModifierKeys & Keys.Shift) != 0)
                     {
                         int count = selectedindex.Count;
+                        foreach (int sindex in selectedindex)
+                            imagecache[sindex].selected = false;
                         for (int i = 0; i < count - 1; i++)
                             selectedindex.RemoveAt(0);
 
@@ -411,8 +414,6 @@ namespace EvreMex.Plugin.Thumbnail
                             index = last;
                             last = temp;
                         }
-                        // Only the list is cleared here; selected flags set earlier on the items
-                        // stay true.
                         selectedindex.Clear();
                         for (int i = index; i <= last; i++)
                         {
@@ -838,11 +839,11 @@ namespace EvreMex.Plugin.Thumbnail
             e.Result = list;
         }
         /// <summary>
-        /// Runs on the UI thread; the new array replaces the grid, while selectedindex keeps the
-        /// old positions.
+        /// Runs on the UI thread; the new array replaces the grid, and the selection starts empty.
         /// </summary>
         private void OnCompleteGetThumbnailIndexes(object sender, RunWorkerCompletedEventArgs e)
         {
+            selectedindex.Clear();
             imagecache = ((List<ThumbnailData>)e.Result).ToArray();
             UpdateThumbnail();
         }
