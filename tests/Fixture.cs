@@ -60,6 +60,7 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         {
             foreach (Form host in hosts)
                 host.Dispose();
+            Directory.Delete(folder, true);
         }
 
         protected static byte[] Picture(Color color)
