@@ -112,7 +112,7 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         protected ThumbForm ShowAll(String table)
         {
             ThumbForm form = Open(table);
-            Item<ToolStripButton>(form, "tsShowAll").PerformClick();
+            Get<ToolStripButton>(form, "tsShowAll").PerformClick();
             Loaded(form);
             return form;
         }
@@ -140,11 +140,6 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         protected static T Get<T>(object target, String field)
         {
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
-
-        protected static T Item<T>(object target, String field) where T : ToolStripItem
-        {
-            return Get<T>(target, field);
         }
 
         protected static object Call(object target, String method, params object[] args)
@@ -202,18 +197,19 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         protected static void Answer(params Action<Form>[] steps)
         {
             Queue<Action<Form>> queue = new Queue<Action<Form>>(steps);
-            Dictionary<Form, int> seen = new Dictionary<Form, int>();
+            HashSet<Form> answered = new HashSet<Form>();
+            Form shown = null;
+            int ticks = 0;
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             timer.Interval = 200;
             timer.Tick += delegate
             {
-                Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !(seen.ContainsKey(f) && seen[f] < 0));
-                if (dialog == null)
+                Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !answered.Contains(f));
+                ticks = dialog == shown ? ticks + 1 : 0;
+                shown = dialog;
+                if (dialog == null || ticks < 4)
                     return;
-                seen[dialog] = seen.ContainsKey(dialog) ? seen[dialog] + 1 : 1;
-                if (seen[dialog] < 5)
-                    return;
-                seen[dialog] = -1;
+                answered.Add(dialog);
                 Action<Form> step = queue.Dequeue();
                 if (queue.Count == 0)
                     timer.Stop();

@@ -23,7 +23,7 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             ThumbForm form = Assert.IsType<ThumbForm>(host.ActiveVVForm);
             Assert.Same(host.Utility, Get<IVVUtility>(form, "util"));
             Assert.Same(host.Table, Get<IFirebirdTable>(form, "table"));
-            Assert.Equal("すべてのカードを表示", Item<ToolStripButton>(form, "tsShowAll").Text);
+            Assert.Equal("すべてのカードを表示", Get<ToolStripButton>(form, "tsShowAll").Text);
             Assert.Equal(DockStyle.Right, Get<VScrollBar>(form, "vsb").Dock);
             Assert.Equal("印刷", new PrintForm(host.Table, "PICTURE", new ThumbnailData[0], new List<int>(), host.Utility).Text);
             Assert.Equal("保存中", new ProgressForm(host.Table, "PICTURE", folder, new ThumbnailData[0], new List<int>()).Text);
@@ -57,8 +57,8 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         public void KeywordSearch_ShowsTheMatchingCards()
         {
             ThumbForm form = Open("CARDS");
-            Item<ToolStripTextBox>(form, "tsTxtKeyword").Text = "2024";
-            Item<ToolStripButton>(form, "tsBtnQuick").PerformClick();
+            Get<ToolStripTextBox>(form, "tsTxtKeyword").Text = "2024";
+            Get<ToolStripButton>(form, "tsBtnQuick").PerformClick();
             Loaded(form);
             Assert.Equal(new[] { 1, 2 }, Ids(form));
         }
@@ -101,10 +101,7 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         [Fact]
         public void Selection_ClickCtrlShiftAndSelectAllDriveTheMenus()
         {
-            HostForm host = Start("CARDS");
-            ThumbForm form = (ThumbForm)host.ActiveVVForm;
-            Item<ToolStripButton>(form, "tsShowAll").PerformClick();
-            Loaded(form);
+            ThumbForm form = ShowAll("CARDS");
             Assert.Equal((EnableType)0, form.EnableMenus);
 
             Click(form, 0);
@@ -126,10 +123,8 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         [Fact]
         public void SendCards_NewFormAndOpenFormReceiveTheSelectedIds()
         {
-            HostForm host = Start("CARDS");
-            ThumbForm form = (ThumbForm)host.ActiveVVForm;
-            Item<ToolStripButton>(form, "tsShowAll").PerformClick();
-            Loaded(form);
+            ThumbForm form = ShowAll("CARDS");
+            HostForm host = (HostForm)form.TopLevelControl;
             Click(form, 1);
             Click(form, 3, Keys.Control);
             ToolStripMenuItem transfer = Get<ContextMenuStrip>(form, "cmenu").Items.OfType<ToolStripMenuItem>().Single();

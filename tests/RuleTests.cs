@@ -23,8 +23,8 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         public void KeywordSearch_MatchesEachColumnByItsType(String keyword, int[] ids)
         {
             ThumbForm form = Open("CARDS");
-            Item<ToolStripTextBox>(form, "tsTxtKeyword").Text = keyword;
-            Item<ToolStripButton>(form, "tsBtnQuick").PerformClick();
+            Get<ToolStripTextBox>(form, "tsTxtKeyword").Text = keyword;
+            Get<ToolStripButton>(form, "tsBtnQuick").PerformClick();
             Until(() => Cache(form) != null);
             Assert.Equal(ids, Ids(form));
         }
@@ -34,8 +34,8 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         {
             ThumbForm form = Open("EMBED");
             Assert.True(form.MainToolStrip.Enabled);
-            Assert.False(Item<ToolStripTextBox>(form, "tsTxtKeyword").Enabled);
-            Assert.False(Item<ToolStripButton>(form, "tsBtnQuick").Enabled);
+            Assert.False(Get<ToolStripTextBox>(form, "tsTxtKeyword").Enabled);
+            Assert.False(Get<ToolStripButton>(form, "tsBtnQuick").Enabled);
         }
 
         [Fact]
@@ -43,8 +43,8 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         {
             ThumbForm form = ShowAll("CARDS");
             Click(form, 4);
-            Item<ToolStripTextBox>(form, "tsTxtKeyword").Text = "2024";
-            Item<ToolStripButton>(form, "tsBtnQuick").PerformClick();
+            Get<ToolStripTextBox>(form, "tsTxtKeyword").Text = "2024";
+            Get<ToolStripButton>(form, "tsBtnQuick").PerformClick();
             Until(() => Cache(form).Length == 2);
             Assert.Empty(Selected(form));
             Assert.Equal((EnableType)0, form.EnableMenus);
