@@ -107,10 +107,10 @@ namespace EvreMex.Plugin.Thumbnail
 				thumbstate = TrackBarThumbState.Hot;
 				int x = thumb_rc.X + thumb_rc.Width / 2;
 				if (x < e.X) {
-					this.spos += this.step;
+					this.Value += this.step;
 				} else
 				if (x > e.X) {
-					this.spos -= this.step;
+					this.Value -= this.step;
 				} else {
 					thumbstate = TrackBarThumbState.Pressed;
 					thumbclicked = true;

@@ -45,15 +45,16 @@ namespace EvreMex.Plugin.Thumbnail.Tests
                 "COMMENT ON COLUMN EMBED.PICTURE IS 'PICTURE_FILENAME'",
                 "CREATE TABLE EMBED$PICTURE (ID INTEGER NOT NULL PRIMARY KEY, BINARY BLOB SUB_TYPE 0, THUMB BLOB SUB_TYPE 0)",
                 "CREATE TABLE PLAIN (ID INTEGER NOT NULL PRIMARY KEY, BODY VARCHAR(100))");
-            Sql("INSERT INTO CARDS VALUES (1, 'a.png', '2024-01-01 10:00:00', '35.1', 'east 100%')",
-                "INSERT INTO CARDS VALUES (2, 'b.png', '2024-02-01 10:00:00', '35.2', 'west_side')",
-                "INSERT INTO CARDS VALUES (3, 'missing.png', '2025-03-01 10:00:00', '35.1', 'O''Neil \\ path')",
-                "INSERT INTO CARDS VALUES (4, 'a.png', '2025-04-01 10:00:00', '36', 'east 1000')",
-                "INSERT INTO CARDS VALUES (5, 'b.png', '2025-05-01 10:00:00', '36', 'westXside')",
-                "INSERT INTO EMBED VALUES (1, 'scan1.png')",
-                "INSERT INTO EMBED VALUES (2, 'scan2.png')");
-            Exec("INSERT INTO EMBED$PICTURE VALUES (1, @p0, @p1)", red, Picture(Color.Green));
-            Exec("INSERT INTO EMBED$PICTURE VALUES (2, @p0, NULL)", blue);
+            String cards = "INSERT INTO CARDS VALUES (@p0, @p1, @p2, @p3, @p4)";
+            Exec(cards, 1, "a.png", "2024-01-01 10:00:00", "35.1", "east 100%");
+            Exec(cards, 2, "b.png", "2024-02-01 10:00:00", "35.2", "west_side");
+            Exec(cards, 3, "missing.png", "2025-03-01 10:00:00", "35.1", "O'Neil \\ path");
+            Exec(cards, 4, "a.png", "2025-04-01 10:00:00", "36", "east 1000");
+            Exec(cards, 5, "b.png", "2025-05-01 10:00:00", "36", "westXside");
+            Exec("INSERT INTO EMBED VALUES (@p0, @p1)", 1, "scan1.png");
+            Exec("INSERT INTO EMBED VALUES (@p0, @p1)", 2, "scan2.png");
+            Exec("INSERT INTO EMBED$PICTURE VALUES (@p0, @p1, @p2)", 1, red, Picture(Color.Green));
+            Exec("INSERT INTO EMBED$PICTURE VALUES (@p0, @p1, @p2)", 2, blue, null);
         }
 
         public void Dispose()

@@ -81,6 +81,9 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             Call(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, slider.ClientSize.Width, 5, 0));
             Assert.Equal(256, slider.Value);
             Assert.Equal(0, Call(form, "GetIndexFromPosition", new Point(5 + 140, 20)));
+            slider.Value = 250;
+            Call(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, slider.ClientSize.Width - 1, 5, 0));
+            Assert.Equal(256, slider.Value);
         }
 
         [Fact]
@@ -162,7 +165,7 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             Loaded(form);
             Assert.True(Cache(form)[1].loadfailed);
 
-            Exec("INSERT INTO CARDS (ID, PICTURE) VALUES (9, 'b.png')");
+            Exec("INSERT INTO CARDS (ID, PICTURE) VALUES (@p0, @p1)", 9, "b.png");
             form.NotifyUpdate(UpdateType.INSERT, host.Table, 9);
             Loaded(form);
             Assert.NotNull(Cache(form)[1].image);
