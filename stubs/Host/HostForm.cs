@@ -19,6 +19,7 @@ namespace EvreMex.Host
             Text = tableName + " - " + database;
             ClientSize = new Size(800, 600);
             tabs.Dock = DockStyle.Fill;
+            tabs.ImageList = new ImageList();
             save.Click += delegate { ActiveVVForm.OnClickSave(false); };
             saveAs.Click += delegate { ActiveVVForm.OnClickSave(true); };
             print.Click += delegate { ActiveVVForm.OnClickPrint(); };
@@ -58,10 +59,10 @@ namespace EvreMex.Host
         }
 
         /// <summary>
-        /// The form fills a new tab below its MainToolStrip, which is taken out of the form so that
-        /// it does not cover the form's client area.
+        /// The form fills a new tab, marked with the plug-in's icon, below its MainToolStrip, which
+        /// is taken out of the form so that it does not cover the form's client area.
         /// </summary>
-        public void ShowVVForm(IVVForm vvform, String text)
+        public void ShowVVForm(IVVForm vvform, String text, Image icon)
         {
             Form form = (Form)vvform;
             form.TopLevel = false;
@@ -70,6 +71,8 @@ namespace EvreMex.Host
             form.Text = text;
             TabPage page = new TabPage(text);
             page.Tag = vvform;
+            tabs.ImageList.Images.Add(icon);
+            page.ImageIndex = tabs.ImageList.Images.Count - 1;
             page.Controls.Add(form);
             if (vvform.MainToolStrip != null)
             {

@@ -46,7 +46,7 @@ namespace EvreMex.Host
             TreeNode node = patient.Nodes.Add(string.Format("{0} {1}", ((IVVPlugin)plugin).PluginName, patient.Nodes.Count + 1));
             IVVForm form = plugin.CreateVVForm(node, table);
             node.Tag = form;
-            host.ShowVVForm(form, node.Text);
+            host.ShowVVForm(form, node.Text, ((IVVPlugin)plugin).PluginIcon);
             return form;
         }
 
