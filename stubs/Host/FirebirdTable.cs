@@ -15,6 +15,8 @@ namespace EvreMex.Host
     {
         private readonly FbConnection connection;
         private readonly IVVUtility util;
+        private readonly String picture;
+        private readonly bool embed;
 
         public FirebirdTable(String database, String tableName, IVVUtility util)
         {
@@ -23,6 +25,8 @@ namespace EvreMex.Host
             this.util = util;
             connection = new FbConnection(ConnectionString(EditPath));
             connection.Open();
+            GetAttributedParts(DBAttrType.PICTURE_FILENAME).TryGetValue(DBAttrType.PICTURE_FILENAME, out picture);
+            embed = picture != null && ExistTable(TableName + "$" + picture);
         }
 
         public static String ConnectionString(String database)
@@ -109,9 +113,6 @@ namespace EvreMex.Host
         /// </summary>
         public IList<DBAttributedData> GetAttributedValue(DBAttrType type, int from, int to)
         {
-            String picture;
-            GetAttributedParts(DBAttrType.PICTURE_FILENAME).TryGetValue(DBAttrType.PICTURE_FILENAME, out picture);
-            bool embed = picture != null && ExistTable(TableName + "$" + picture);
             List<DBAttributedData> list = new List<DBAttributedData>();
             foreach (Hashtable row in Query(string.Format(
                 "SELECT ID, {0} AS PICTURE FROM {1} WHERE ID BETWEEN @p0 AND @p1 ORDER BY ID",
