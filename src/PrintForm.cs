@@ -44,8 +44,8 @@ namespace EvreMex.Plugin.Thumbnail
 
 		private bool embed;
 		/// <summary>
-		/// Zero-based page counter. PrintPage advances it, so it must be reset to 0 before every
-		/// print or preview.
+		/// Zero-based page counter. PrintPage advances it, and BeginPrint resets it to 0 at the start
+		/// of every print run, the preview window's own print button included.
 		/// </summary>
 		private int p;
 
@@ -207,6 +207,7 @@ namespace EvreMex.Plugin.Thumbnail
 			// 
 			// pdoc
 			// 
+			this.pdoc.BeginPrint += new System.Drawing.Printing.PrintEventHandler(this.pdoc_BeginPrint);
 			this.pdoc.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.pdoc_PrintPage);
 			// 
 			// preview
@@ -309,6 +310,10 @@ namespace EvreMex.Plugin.Thumbnail
 			p = 0;
 			preview.ClientSize = new Size(600, 800);
 			preview.ShowDialog();
+		}
+
+		private void pdoc_BeginPrint(object sender, PrintEventArgs e) {
+			p = 0;
 		}
 
 		#endregion
@@ -486,6 +491,8 @@ namespace EvreMex.Plugin.Thumbnail
 				}
 			}
 		}
+		if (f != null)
+			f.Dispose();
 		// This is the last page once every card up to the end of this page is covered. Otherwise p
 		// advances for the next PrintPage call.
 		if (count <= cardnum * (p + 1)) {

@@ -65,6 +65,7 @@ namespace EvreMex.Plugin.Thumbnail {
 			this.w.WorkerSupportsCancellation = true;
 			this.w.DoWork += new System.ComponentModel.DoWorkEventHandler(this.w_DoWork);
 			this.w.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.w_ProgressChanged);
+			this.w.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.w_RunWorkerCompleted);
 			// 
 			// ProgressForm
 			// 
@@ -153,6 +154,13 @@ namespace EvreMex.Plugin.Thumbnail {
 
 		private void w_ProgressChanged(object sender, ProgressChangedEventArgs e) {
 		    pgb.Value = e.ProgressPercentage;
+		}
+
+		private void w_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+		    // A failed query or file write is shown before the form closes.
+		    if (e.Error != null)
+		        MessageBox.Show(e.Error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+		    Close();
 		}
 
 		private void btnCancel_Click(object sender, EventArgs e) {

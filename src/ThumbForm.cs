@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -126,7 +127,7 @@ namespace EvreMex.Plugin.Thumbnail
 
         private bool embed;
         private String pct_name;
-        private Dictionary<int, Thread> threaddata = new Dictionary<int, Thread>();
+        private ConcurrentDictionary<int, Thread> threaddata = new ConcurrentDictionary<int, Thread>();
         private ThumbnailData[] imagecache;
         private Dictionary<int, ThumbnailData> datacache;
         private List<int> selectedindex = new List<int>();
@@ -296,8 +297,8 @@ namespace EvreMex.Plugin.Thumbnail
             card.ReceiveCard(GetSelectedIndexes());
         }
         /// <summary>
-        /// Replaces the whole grid with the given record IDs. Running loaders are aborted first
-        /// because they write into the old imagecache by position.
+        /// Replaces the whole grid with the given record IDs. Running loaders of the old grid are
+        /// aborted first.
         /// </summary>
         public void ReceiveCard(int[] indexes)
         {
@@ -307,8 +308,8 @@ namespace EvreMex.Plugin.Thumbnail
                 keys.Add(pair.Key);
             // The keys are copied first because aborted loaders remove themselves from threaddata.
             foreach (int id in keys)
-                if (threaddata.ContainsKey(id))
-                    threaddata[id].Abort();
+                if (threaddata.TryGetValue(id, out Thread thread))
+                    thread.Abort();
 
             // 新しくサムネイル情報を登録する
             selectedindex.Clear();
@@ -504,8 +505,8 @@ namespace EvreMex.Plugin.Thumbnail
                     stopkeys.Add(pair.Key);
             }
             foreach (int key in stopkeys)
-                if (threaddata.ContainsKey(key))
-                    threaddata[key].Abort();
+                if (threaddata.TryGetValue(key, out Thread thread))
+                    thread.Abort();
 
             // Scroll range covers every row plus one, less the client height; with 10 items, 4 per
             // row and 150-pixel rows it is 450 minus height plus 16.
@@ -554,19 +555,22 @@ namespace EvreMex.Plugin.Thumbnail
             if (threaddata.ContainsKey(no))
                 return;  // すでに処理中のものはパス
             Thread thr = new Thread(new ParameterizedThreadStart(CreateThumbnailThread));
+            threaddata.TryAdd(no, thr);
             thr.Start(no);
-            threaddata.Add(no, thr);
         }
         /// <summary>
-        /// Loads one thumbnail on its own thread and repaints through Invoke. An abort or any other
-        /// exception ends it quietly, and the finally block always removes the entry from
-        /// threaddata.
+        /// Loads one thumbnail on its own thread and repaints through Invoke. An abort ends it
+        /// quietly, any other exception marks the item failed, and the finally block always removes
+        /// the entry from threaddata.
         /// </summary>
         private void CreateThumbnailThread(Object o)
         {
             bool abort = false;
             int no = (int)o;
-            int index = imagecache[no].index;
+            // The item is held, not its position, so a loader still running when the grid is
+            // replaced writes into its own item.
+            ThumbnailData data = imagecache[no];
+            int index = data.index;
 
             IList<DBAttributedData> list;
             // The query runs inside a finally block so a Thread.Abort cannot cut it off partway;
@@ -598,20 +602,21 @@ namespace EvreMex.Plugin.Thumbnail
 
                     // A null image marks the item failed so the painter shows "No Image" instead
                     // of starting another loader.
-                    imagecache[no].loadfailed = (img == null);
-                    imagecache[no].image = img;
-                    imagecache[no].title = list[0].title;
+                    data.loadfailed = (img == null);
+                    data.image = img;
+                    data.title = list[0].title;
                 }
                 else
-                    imagecache[no].loadfailed = true;
+                    data.loadfailed = true;
 
                 // Invalidate is marshalled to the UI thread because this runs on a worker thread.
                 Invoke((MethodInvoker)InvokeInvalidate);
             }
-            catch (Exception) { }
+            catch (ThreadAbortException) { }
+            catch (Exception) { data.loadfailed = true; }
             finally
             {
-                threaddata.Remove(no);
+                threaddata.TryRemove(no, out _);
             }
         }
 
@@ -697,6 +702,7 @@ namespace EvreMex.Plugin.Thumbnail
                         g.DrawPath(SystemPens.Highlight, path);
 
                         gbrush.Dispose();
+                        path.Dispose();
                     }
 
                     if (image != null)
@@ -834,15 +840,22 @@ namespace EvreMex.Plugin.Thumbnail
             }
             finally
             {
-                result.Close();
+                if (result != null)
+                    result.Close();
             }
             e.Result = list;
         }
         /// <summary>
-        /// Runs on the UI thread; the new array replaces the grid, and the selection starts empty.
+        /// Runs on the UI thread; a failed query is shown and the grid stays. Otherwise the new array
+        /// replaces the grid, and the selection starts empty.
         /// </summary>
         private void OnCompleteGetThumbnailIndexes(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             selectedindex.Clear();
             imagecache = ((List<ThumbnailData>)e.Result).ToArray();
             UpdateThumbnail();

@@ -61,6 +61,19 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             Get<ToolStripButton>(form, "tsBtnQuick").PerformClick();
             Loaded(form);
             Assert.Equal(new[] { 1, 2 }, Ids(form));
+
+            // A query that fails, a word against a timestamp column, is shown and the grid stays.
+            Sql("ALTER TABLE EMBED ADD SHOT TIMESTAMP", "COMMENT ON COLUMN EMBED.SHOT IS 'PICTURE_DATETIME'",
+                "UPDATE EMBED SET SHOT = '2024-01-01 10:00:00'");
+            ThumbForm embed = Open("EMBED");
+            embed.ReceiveCard(new[] { 2 });
+            String message = null;
+            Answer(box => { box.Close(); message = Get<String>(box, "msgbox_text"); });
+            Get<ToolStripTextBox>(embed, "tsTxtKeyword").Text = "abc";
+            Get<ToolStripButton>(embed, "tsBtnQuick").PerformClick();
+            Until(() => message != null);
+            Assert.Contains("conversion error", message);
+            Assert.Equal(new[] { 2 }, Ids(embed));
         }
 
         [Fact]
@@ -194,18 +207,20 @@ namespace EvreMex.Plugin.Thumbnail.Tests
         [Fact]
         public void SaveSeveral_WritesEachEmbeddedPictureIntoTheFolder()
         {
+            // Without a companion table the query fails: the error is shown, then the progress form closes.
+            ThumbForm cards = ShowAll("CARDS");
+            Call(cards, "ProcessDialogKey", Keys.Control | Keys.A);
+            String message = null;
+            Answer(Accept, box => { box.Close(); message = Get<String>(box, "msgbox_text"); });
+            cards.OnClickSave(false);
+            Assert.Contains("CARDS$PICTURE", message);
+
             ThumbForm form = ShowAll("EMBED");
             Call(form, "ProcessDialogKey", Keys.Control | Keys.A);
-            String scan2 = Path.Combine(folder, "scan2.png");
-            Answer(Accept, progress =>
-            {
-                Assert.IsType<ProgressForm>(progress);
-                Until(() => File.Exists(scan2) && Get<ProgressBar>(progress, "pgb").Value == 1);
-                progress.Close();
-            });
+            Answer(Accept);
             form.OnClickSave(false);
             Assert.Equal(red, File.ReadAllBytes(Path.Combine(folder, "scan1.png")));
-            Assert.Equal(blue, File.ReadAllBytes(scan2));
+            Assert.Equal(blue, File.ReadAllBytes(Path.Combine(folder, "scan2.png")));
         }
 
         [Fact]

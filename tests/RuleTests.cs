@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using EvreMex.Host;
 using Xunit;
@@ -54,6 +56,23 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             Assert.Empty(Selected(form));
         }
 
+        /// <summary>Loaders still waiting on the database when a search replaces the grid write into their own cards.</summary>
+        [Fact]
+        public void NewList_RunningLoadersKeepToTheirOwnCards()
+        {
+            HostForm host = Start("CARDS");
+            ThumbForm form = (ThumbForm)host.ActiveVVForm;
+            object connection = Get<object>(host.Table, "connection");
+            Monitor.Enter(connection);
+            form.ReceiveCard(new[] { 2, 1 });
+            Until(() => Get<System.Collections.ICollection>(form, "threaddata").Count == 2);
+            List<ThumbnailData> found = new[] { 1, 2 }.Select(id => new ThumbnailData { index = id }).ToList();
+            Call(form, "OnCompleteGetThumbnailIndexes", new object(), new RunWorkerCompletedEventArgs(found, null, false));
+            Monitor.Exit(connection);
+            Until(() => { form.Invalidate(); return Cache(form).All(d => d.image != null); });
+            Assert.Equal(new[] { "a.png", "b.png" }, Cache(form).Select(d => d.title));
+        }
+
         [Fact]
         public void ShiftClick_LeavesOnlyTheNewRangeHighlighted()
         {
@@ -78,7 +97,10 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             Assert.Equal(new[] { columns }, Selected(form));
         }
 
-        /// <summary>Pages of a columns x rows grid: cards fill the pages in turn, and the last page ends the job.</summary>
+        /// <summary>
+        /// Pages of a columns x rows grid: cards fill the pages in turn, and the last page ends the job.
+        /// Each run starts at the first page, as the preview window's print button starts one after the preview.
+        /// </summary>
         [Theory]
         [InlineData(2, 2, 5, 2)]
         [InlineData(2, 2, 4, 1)]
@@ -89,6 +111,7 @@ namespace EvreMex.Plugin.Thumbnail.Tests
             PrintForm form = new PrintForm(host.Table, "PICTURE", data, Enumerable.Range(0, cards).ToList(), host.Utility);
             Get<NumericUpDown>(form, "numHorz").Value = columns;
             Get<NumericUpDown>(form, "numVert").Value = rows;
+            Assert.Equal(pages, Preview(form).Length);
             Assert.Equal(pages, Preview(form).Length);
         }
 
