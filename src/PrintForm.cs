@@ -302,12 +302,10 @@ namespace EvreMex.Plugin.Thumbnail
 		private void btnPrint_Click(object sender, EventArgs e) {
 			if (print.ShowDialog() == System.Windows.Forms.DialogResult.Cancel)
 				return;
-			p = 0;
 			pdoc.Print();
 		}
 
 		private void btnPreview_Click(object sender, EventArgs e) {
-			p = 0;
 			preview.ClientSize = new Size(600, 800);
 			preview.ShowDialog();
 		}
