@@ -163,16 +163,16 @@ namespace EvreMex.Plugin.Thumbnail
             imagecache = null;
             datacache = null;
 
-            Dictionary<DBAttrType, String> date_dict = table.GetAttributedParts(DBAttrType.PICTURE);
+            Dictionary<DBAttrType, String> parts = table.GetAttributedParts(DBAttrType.PICTURE);
 
-            if (!date_dict.ContainsKey(DBAttrType.PICTURE_FILENAME))
+            if (!parts.ContainsKey(DBAttrType.PICTURE_FILENAME))
             {
                 tool.Enabled = false;
                 vsb.Enabled = false;
             }
             else
             {
-                pct_name = date_dict[DBAttrType.PICTURE_FILENAME];
+                pct_name = parts[DBAttrType.PICTURE_FILENAME];
                 // Embedding is detected by the companion table "<table>$<picture column>"
                 // existing.
                 embed = table.IFirebird.ExistTable(table.TableName + "$" + pct_name);
@@ -196,9 +196,9 @@ namespace EvreMex.Plugin.Thumbnail
 
             // Keyword search needs at least one of the date, latitude or longitude parts to search
             // on.
-            if (!date_dict.ContainsKey(DBAttrType.PICTURE_DATETIME) &&
-                !date_dict.ContainsKey(DBAttrType.PICTURE_LATITUDE) &&
-                !date_dict.ContainsKey(DBAttrType.PICTURE_LONGITUDE))
+            if (!parts.ContainsKey(DBAttrType.PICTURE_DATETIME) &&
+                !parts.ContainsKey(DBAttrType.PICTURE_LATITUDE) &&
+                !parts.ContainsKey(DBAttrType.PICTURE_LONGITUDE))
             {
                 tsTxtKeyword.Enabled = false;
                 tsBtnQuick.Enabled = false;
@@ -772,14 +772,14 @@ namespace EvreMex.Plugin.Thumbnail
         /// </summary>
         private void tsBtnQuick_Click(object sender, EventArgs e)
         {
-            Dictionary<DBAttrType, String> date_dict = table.GetAttributedParts(
+            Dictionary<DBAttrType, String> parts = table.GetAttributedParts(
                 DBAttrType.PICTURE_DATETIME | DBAttrType.PICTURE_LATITUDE | DBAttrType.PICTURE_LONGITUDE);
             StringBuilder builder = new StringBuilder();
             builder.AppendFormat("SELECT {0} FROM {1} WHERE ", Thumbnail.STR_ID, table.TableName);
             bool first = true;
 
             FbFieldData[] fields = table.GetTableFields();
-            foreach (KeyValuePair<DBAttrType, String> pair in date_dict)
+            foreach (KeyValuePair<DBAttrType, String> pair in parts)
             {
                 foreach (FbFieldData field in fields)
                 {
