@@ -709,8 +709,8 @@ namespace EvreMex.Plugin.Thumbnail
                     {
                         Rectangle rectPlotArea = util.GetThumbnailRect(rectLeftTitle, image.Size);
 
-                        rectPlotArea.X += padding + 3;
-                        rectPlotArea.Y += 3;
+                        rectPlotArea.X += padding + margin;
+                        rectPlotArea.Y += margin;
                         g.DrawImage(image, rectPlotArea, new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
                     }
                     else if (imagecache[index].loadfailed)
