@@ -204,8 +204,6 @@ namespace EvreMex.Plugin.Thumbnail
                 tsBtnQuick.Enabled = false;
             }
 
-            tsBtnQuick.Image = global::EvreMex.Plugin.Properties.Resources.img_Find;
-
             // imagecache is still null here, so nothing is laid out until ReceiveCard or a query
             // fills it.
             UpdateThumbnail();
@@ -565,7 +563,6 @@ namespace EvreMex.Plugin.Thumbnail
         /// </summary>
         private void CreateThumbnailThread(Object o)
         {
-            bool abort = false;
             int no = (int)o;
             // The item is held, not its position, so a loader still running when the grid is
             // replaced writes into its own item.
@@ -580,8 +577,6 @@ namespace EvreMex.Plugin.Thumbnail
             {
                 list = table.GetAttributedValue(DBAttrType.PICTURE_THUMBNAIL, index, index);
             }
-            if (abort)
-                return;
             try
             {
                 if (list.Count > 0)
