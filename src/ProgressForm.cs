@@ -127,7 +127,6 @@ namespace EvreMex.Plugin.Thumbnail {
 		        // maximum is sellist.Count.
 		        worker.ReportProgress(cnt++);
 
-		        int id = tdata[n].index;
 		        IFbResult r = null;
 		        try {
 					string cmd = string.Format(
