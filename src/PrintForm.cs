@@ -353,7 +353,7 @@ namespace EvreMex.Plugin.Thumbnail
 		if (draw_title) {
 			th = CentiToPixel(0.8f, g.DpiY);
 			// The font height is 0.6 cm in pixels, so it fits inside the 0.8 cm title band.
-			f = new Font(FontFamily.GenericSansSerif, (float)CentiToPixel(0.6f, g.DpiY), GraphicsUnit.Pixel);
+			f = new Font(FontFamily.GenericSansSerif, CentiToPixel(0.6f, g.DpiY), GraphicsUnit.Pixel);
 			sf.Alignment = StringAlignment.Center;
 			sf.LineAlignment = StringAlignment.Center;
 		}
@@ -377,7 +377,7 @@ namespace EvreMex.Plugin.Thumbnail
 
 		int margin = CentiToPixel(0.2f, g.DpiY);
 
-		string target="" ;
+		string target;
 
 		// Cells smaller than 256 px on either side use the thumbnail column. Larger cells use the
 		// full binary.
@@ -461,8 +461,8 @@ namespace EvreMex.Plugin.Thumbnail
 					// compared. Example: a 600x800 image gives 0, and an 800x600 image gives 1.
 					// The image is turned when this differs from the page's ratio.
 					if (vert == 1 && horz == 1 && title == null) {
-						int a = (int)((float)image.Width / (float)image.Height);
-						int b = (int)((float)pwidth / (float)pheight);
+						int a = (int)((float)image.Width / image.Height);
+						int b = (int)((float)pwidth / pheight);
 						if (a != b)	{
 							image.RotateFlip(RotateFlipType.Rotate270FlipNone);
 						}
