@@ -77,11 +77,9 @@ namespace EvreMex.Plugin.Thumbnail
 			Rectangle rc = this.ClientRectangle;
 			rc.X = twidth;
 			rc.Width -= twidth*2;
-			int p = 0;
-			int l = rc.Right;
-			double f = (double)(p - (l-p))/(this.min - this.max);
+			double f = (double)rc.Right/(this.max - this.min);
 
-			thumb_rc.X = (int)(f * (spos-this.min)) + p;
+			thumb_rc.X = (int)(f * (spos-this.min));
 			thumb_rc.Y = 2;
 			thumb_rc.Size = new System.Drawing.Size(twidth, rc.Height-4);
 			// Raised on every recalculation, including resizes.
