@@ -661,11 +661,11 @@ namespace EvreMex.Plugin.Thumbnail
 
             for (; top < clh; )
             {
-                Rectangle rectLeftTitle = rectTemplate;
-                Rectangle rectCtAreaTitle = util.GetThumbnailRect(rectTemplate, maxsize);
+                Rectangle rectCell = rectTemplate;
+                Rectangle rectThumbArea = util.GetThumbnailRect(rectTemplate, maxsize);
 
-                rectLeftTitle.Y = top + padding;
-                rectCtAreaTitle.Y += top;
+                rectCell.Y = top + padding;
+                rectThumbArea.Y += top;
 
                 for (int col = 0; col < wcount; col++)
                 {
@@ -673,7 +673,7 @@ namespace EvreMex.Plugin.Thumbnail
 
                     if (imagecache[index].selected)
                     {
-                        Rectangle rectIndicator = rectCtAreaTitle;
+                        Rectangle rectIndicator = rectThumbArea;
                         rectIndicator.X += padding;
                         rectIndicator.Width += 6;
                         rectIndicator.Y += padding;
@@ -702,14 +702,14 @@ namespace EvreMex.Plugin.Thumbnail
 
                     if (image != null)
                     {
-                        Rectangle rectPlotArea = util.GetThumbnailRect(rectLeftTitle, image.Size);
+                        Rectangle rectPlotArea = util.GetThumbnailRect(rectCell, image.Size);
 
                         rectPlotArea.X += padding + margin;
                         rectPlotArea.Y += margin;
                         g.DrawImage(image, rectPlotArea, new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
                     }
                     else if (imagecache[index].loadfailed)
-                        g.DrawString("No Image", Font, SystemBrushes.WindowText, rectCtAreaTitle, sfCenter);
+                        g.DrawString("No Image", Font, SystemBrushes.WindowText, rectThumbArea, sfCenter);
                     else
                         CreateThumbnail(index);
 
@@ -717,13 +717,13 @@ namespace EvreMex.Plugin.Thumbnail
                     if (string.IsNullOrEmpty(title))
                         title = string.Format("No.{0}", imagecache[index].index);
                     g.DrawString(title, Font, SystemBrushes.WindowText,
-                        new Rectangle(rectLeftTitle.X + padding, rectLeftTitle.Bottom + padding,
-                        rectLeftTitle.Width, textheight), sfCenter);
+                        new Rectangle(rectCell.X + padding, rectCell.Bottom + padding,
+                        rectCell.Width, textheight), sfCenter);
 
                     index++;
 
-                    rectLeftTitle.X += tw;
-                    rectCtAreaTitle.X += tw;
+                    rectCell.X += tw;
+                    rectThumbArea.X += tw;
                     // Stops as soon as the last item is drawn, even midway through a row.
                     if (index >= imagecache.Length)
                         return;
