@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EvreMex.Plugin.Thumbnail.Tests
 {
-    /// <summary>One test for each task a user starts from the host stand-in, started as a user starts it.</summary>
+    /// <summary>One test for each task a user does, run as a user starts it from the host stand-in.</summary>
     public class JobTests : Fixture
     {
         [Fact]
